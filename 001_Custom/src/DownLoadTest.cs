@@ -21,7 +21,7 @@ public class DownLoadTest : MonoBehaviour
     {
         // Startup order matters: EventManager.Initialize records the calling thread as the main
         // thread, so it must run on the main thread before any task calls PushMainThreadEvent.
-        Bootstrap.ib();
+        Custom.Diagnostics.Bootstrap.CheckSignature();
         EventManager.Instance.Initialize(null);
 
         if(Application.isPlaying)

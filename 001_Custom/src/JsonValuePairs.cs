@@ -38,7 +38,7 @@ public class JsonValuePairs<TKey> : Dictionary<TKey, object>
             {
                 if (o != null)
                 {
-                    res2 = (T)System.Convert.ChangeType(o, FileDeserializer.ScheduleRemoval<T>(res2));
+                    res2 = (T)System.Convert.ChangeType(o, JsonHelper.GetTypeCode<T>(res2));
                     res = true;
                 }
             }
@@ -73,7 +73,7 @@ public class JsonValuePairs<TKey> : Dictionary<TKey, object>
             {
                 if (o != null)
                 {
-                    T result2 = (T)System.Convert.ChangeType(o, FileDeserializer.ScheduleRemoval<T>(res2));
+                    T result2 = (T)System.Convert.ChangeType(o, JsonHelper.GetTypeCode<T>(res2));
                     res2 = result2;
                     res = true;
                 }

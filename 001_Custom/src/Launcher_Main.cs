@@ -189,7 +189,7 @@ public class Launcher_Main : MonoBehaviour
                     // The lambda captures this call's version array, so the index chosen in the
                     // menu maps into the same list that was shown.
                     var selectCallback = new Action<int>((selectedIndex) => {
-                        Patcher.GetLatestOldChangeNotes(availableNoteVersions[selectedIndex]);
+                        Patcher.GetNotes(availableNoteVersions[selectedIndex]);
                     });
 
                     WindowMenu windowMenu = new WindowMenu(windowRect, availableNoteVersions, "OldChanges", "Old Changes", selectCallback);
@@ -293,7 +293,7 @@ public class Launcher_Main : MonoBehaviour
     private void DrawPatching()
     {
         // Idle after info has arrived looks the same as still retrieving.
-        if (Patcher.PatchOperation == PatchHandler.State.Idle)
+        if (Patcher.PatchOperation == PatchHandler.State.CheckingForUpdates)
         {
             DrawRetrievePatchInfoState();
         }

@@ -66,7 +66,7 @@ internal sealed class TaskWorker
         }
         else
         {
-            Debug.Log(ResourceStrings.LookupString(-768003965) + task.ahj());
+            Debug.Log(ResourceStrings.LookupString(-768003965) + task.GetCallbackName());
         }
     }
 
@@ -132,9 +132,9 @@ internal sealed class TaskWorker
                 UThreadPools.UThreadTask item = batch[i];
                 if (item != null)
                 {
-                    item.afb(threadId);
+                    item.InvokeOnThread(threadId);
                     // A task that reports unfinished is re-queued for another pass.
-                    if (item.afb() && !item.afc())
+                    if (item.IsPersistent() && !item.IsCancelled())
                     {
                         pending.Add(item);
                     }

@@ -207,18 +207,18 @@ namespace Custom.Patcher {
                 if (System.IO.File.Exists (filePath)) {
                     // A file that parses but fails Validate is treated like a missing one: out
                     // value null, return false.
-                    patchApplicationInfo = SerializationHelper.ObjectDeserialize (filePath, false, typeof (PatchApplicationInfo)) as PatchApplicationInfo;
+                    patchApplicationInfo = JsonHelper.ReadFromJsonFile (filePath, false, typeof (PatchApplicationInfo)) as PatchApplicationInfo;
                     if (patchApplicationInfo != null && patchApplicationInfo.Validate ()) {
-                        Debug.Log (StringTable.LookupString (-768009613) + filePath);
+                        Debug.Log (ResourceStrings.LookupString (-768009613) + filePath);
                         return true;
                     }
                     else {
                         patchApplicationInfo = null;
-                        Debug.Log (StringTable.LookupString (-768009580) + filePath);
+                        Debug.Log (ResourceStrings.LookupString (-768009580) + filePath);
                     }
                 }
                 else {
-                    Debug.Log (StringTable.LookupString (-768009516) + filePath);
+                    Debug.Log (ResourceStrings.LookupString (-768009516) + filePath);
                 }
             }
 

@@ -231,11 +231,11 @@ namespace Custom.Patcher
         private void FinalizeRestart()
         {
             StringBuilder sb = new StringBuilder();
-            BatchScriptBuilder.AppendLine(sb, ResourceStrings.LookupString(-768011956));
-            BatchScriptBuilder.AppendLine(sb, ResourceStrings.LookupString(-768011911), LauncherPatchFolderName);
-            BatchScriptBuilder.AppendLine(sb, ResourceStrings.LookupString(-768011927), this.patchAppInfo.executableNameLauncher);
-            BatchScriptBuilder.AppendLine(sb, ResourceStrings.LookupString(-768011877), @"\");
-            BatchScriptBuilder.AppendLine(sb, ResourceStrings.LookupString(-768011892), @"/");
+            EnvironmentArguments.Write(sb, ResourceStrings.LookupString(-768011956));
+            EnvironmentArguments.Write(sb, ResourceStrings.LookupString(-768011911), LauncherPatchFolderName);
+            EnvironmentArguments.Write(sb, ResourceStrings.LookupString(-768011927), this.patchAppInfo.executableNameLauncher);
+            EnvironmentArguments.Write(sb, ResourceStrings.LookupString(-768011877), @"\");
+            EnvironmentArguments.Write(sb, ResourceStrings.LookupString(-768011892), @"/");
             try
             {
                 List<string> removeFileFolders = new List<string>();
@@ -276,8 +276,8 @@ namespace Custom.Patcher
 
                 if (removeFileFolders.Count > 0)
                 {
-                    FileDeserializer.ScheduleRemoval(this.rootPath, ResourceStrings.LookupString(-768011842), false, false, removeFileFolders);
-                    BatchScriptBuilder.AppendLine(sb, ResourceStrings.LookupString(-768011859), ResourceStrings.LookupString(-768011842));
+                    JsonHelper.WriteToJson(this.rootPath, ResourceStrings.LookupString(-768011842), false, false, removeFileFolders);
+                    EnvironmentArguments.Write(sb, ResourceStrings.LookupString(-768011859), ResourceStrings.LookupString(-768011842));
                 }
 
                 if (this.onFinalized != null)

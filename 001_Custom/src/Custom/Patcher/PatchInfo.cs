@@ -8,6 +8,15 @@ namespace Custom.Patcher
 	public class PatchInfo
 	{
 		public PatchInfo() {}
+		public const string projectFileName = PatchConst.filePatchProjectName;
+		public const string versionFileName = PatchConst.fileVersionName;
+		public const string infoContainerFileName = PatchConst.filePatchInfoName;
+		public const string deltaFolderName = PatchConst.versionDiffFolderName;
+		// The builder writes compressed files with ".zip" and deltas with ".diff" before it.
+		public const string compressionExtension = ".zip";
+		public const string deltaFolderPostfix = ".diff";
+		public const string testFolderName = "Test";
+		public const string releaseVersionFolderPrefix = "Release";
 		private InfoContainer infoContainer;
 		private bool lastRetrievedInfo = false;
 		private bool isRetrievingInfo = true;
@@ -38,7 +47,7 @@ namespace Custom.Patcher
 					string resultStr;
 					if (httpRequestVersionList.TryReadString(ResourceStrings.LookupString(-768010098), out resultStr) == true)
 					{
-						infoContainer = FileDeserializer.ScheduleRemoval(ref resultStr, false, typeof(InfoContainer)) as InfoContainer;
+						infoContainer = JsonHelper.ReadFromJson(ref resultStr, false, typeof(InfoContainer)) as InfoContainer;
 						if(infoContainer != null)
 						{
 							// A list that is present but empty counts as a failed retrieval.

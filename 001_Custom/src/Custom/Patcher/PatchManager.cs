@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using Custom.Coroutines;
 using Custom.Diagnostics;
-using Custom.Enums;
 using UnityEngine;
 using System.Diagnostics;
 
@@ -127,7 +126,7 @@ namespace Custom.Patcher
 			return false;
 		}
 
-		public void StartCheckForUpdates(bool repair)
+		public void StartCheckForUpdates(bool repair = false)
 		{
 			if(isCheckingForUpdates == true) { return; }
 			if(updateOperation != null && updateOperation.IsRunning == true) { return; }

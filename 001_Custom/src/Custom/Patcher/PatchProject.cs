@@ -220,7 +220,7 @@ namespace Custom.Patcher
 				{
 					// Serializes this whole object, infoContainer included, so fields added here
 					// become part of the saved project format.
-					SerializationHelper.SaveToBinaryFile(filePath, false, false, true, this);
+					JsonHelper.WriteToJson(filePath, false, false, true, this);
 					Debug.Log("Project saved in path:" + filePath);
 					return true;
 				}
@@ -247,7 +247,7 @@ namespace Custom.Patcher
 					if (infoContainer != null)
 					{
 						var filePath = PatchUtility.ConvertPath(rootPath + "/" + PatchInfo.infoContainerFileName);
-						SerializationHelper.SaveToBinaryFile(filePath, false, false, true, infoContainer);
+						JsonHelper.WriteToJson(filePath, false, false, true, infoContainer);
 						Debug.Log("InfoContainer saved in path:" + filePath);
 						return true;
 					}
@@ -283,7 +283,7 @@ namespace Custom.Patcher
 			{
 				if (File.Exists(filePath))
 				{
-					var obj = SerializationHelper.OpenFromBinaryFile(filePath, false, typeof(PatchProject));
+					var obj = JsonHelper.ReadFromJsonFile(filePath, false, typeof(PatchProject));
 					patchProject = obj as PatchProject;
 					if (patchProject != null)
 					{

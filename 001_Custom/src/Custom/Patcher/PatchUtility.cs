@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
+using Debug = UnityEngine.Debug;
 
 
 namespace Custom.Patcher
@@ -327,7 +328,7 @@ namespace Custom.Patcher
 				{
 					// The previous info file is found by a name from StringTable, the same name
 					// the release step uses when it copies the version file.
-					string filePath = ConvertPath( patchProject.GetLauncherPreviousVersionPath() + "/" + StringTable.LookupString( -768009428 ) );
+					string filePath = ConvertPath( patchProject.GetLauncherPreviousVersionPath() + "/" + ResourceStrings.LookupString( -768009428 ) );
 					ModifyRemoveFileFolderPatchInfo( filePath, patchProject.removeFilesFoldersLauncher, patchApplicationInfo );
 				}
 				else
@@ -339,7 +340,7 @@ namespace Custom.Patcher
 			{
 				if ( !patchProject.infoContainer.IsFirstApplicationPatch )
 				{
-					string filePath = ConvertPath( patchProject.GetApplicationPreviousVersionPath() + "/" + StringTable.LookupString( -768009428 ) );
+					string filePath = ConvertPath( patchProject.GetApplicationPreviousVersionPath() + "/" + ResourceStrings.LookupString( -768009428 ) );
 					ModifyRemoveFileFolderPatchInfo( filePath, patchProject.removeFilesFoldersApplication, patchApplicationInfo );
 				}
 				else
@@ -689,7 +690,7 @@ namespace Custom.Patcher
 						}
 						
 						// Copy version file.
-						CopyFile( inputPathVersionFileLauncher, ConvertPath( outputPathReleaseLauncher + "/" + StringTable.LookupString( -768009428 ) ), true );
+						CopyFile( inputPathVersionFileLauncher, ConvertPath( outputPathReleaseLauncher + "/" + ResourceStrings.LookupString( -768009428 ) ), true );
 						
 						// Open from Version File patch information on what files to copy over.
 						PatchApplicationInfo patchInfoLauncher = null;
@@ -713,7 +714,7 @@ namespace Custom.Patcher
 											if (  CreateDirectory( outputPathReleaseApplication ) )
 											{
 												// Copy version file.
-												CopyFile( inputPathVersionFileApplication, ConvertPath( outputPathReleaseApplication + "/" + StringTable.LookupString( -768009428 ) ), true );
+												CopyFile( inputPathVersionFileApplication, ConvertPath( outputPathReleaseApplication + "/" + ResourceStrings.LookupString( -768009428 ) ), true );
 												
 												// Open from Version File patch information on what files to copy over.
 												PatchApplicationInfo patchInfoApplication = null;

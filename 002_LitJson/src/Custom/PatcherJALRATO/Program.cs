@@ -318,7 +318,7 @@ namespace Custom.PatcherJALRATO
 
         static void WriteLog(string text)
         {
-            if (useLog)
+            if (useLog && logPath != null)
             {
                 if (firstLog)
                 {
