@@ -17,7 +17,8 @@ public class FinalizerTests
             process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(60000));
         }
-        return File.ReadAllText(Path.Combine(installDir, "spclog.txt"));
+        string logPath = Path.Combine(installDir, "spclog.txt");
+        return File.Exists(logPath) ? File.ReadAllText(logPath) : null;
     }
 
     static string NewInstallFolder()
@@ -85,6 +86,20 @@ public class FinalizerTests
         Assert.Contains("Failed to finalize patch!", log);
         Assert.True(File.Exists(Path.Combine(installDir, "staged", "game.cfg")));
         Assert.Equal("old level", File.ReadAllText(Path.Combine(installDir, "Data", "level.bin")));
+        Directory.Delete(Path.GetDirectoryName(installDir), true);
+    }
+
+    [Fact]
+    public void FinalizeWithIniUseLogFalseWritesNoLog()
+    {
+        string installDir = NewInstallFolder();
+        File.WriteAllText(Path.Combine(installDir, "jalrato.ini"), "[JALRATO]\nUseLog=false\n");
+        var arguments = new StringBuilder("-patchfinalize exeName=missing_launcher tmpFolder=/staged");
+
+        Assert.Null(RunFinalizer(installDir, arguments));
+
+        Assert.Equal("new level", File.ReadAllText(Path.Combine(installDir, "Data", "level.bin")));
+        Assert.False(Directory.Exists(Path.Combine(installDir, "staged")));
         Directory.Delete(Path.GetDirectoryName(installDir), true);
     }
 

@@ -326,7 +326,7 @@ namespace Custom.Patcher
 			{
 				if ( !patchProject.infoContainer.IsFirstLauncherPatch )
 				{
-					// The previous info file is found by a name from StringTable, the same name
+					// The previous info file is found by a name from ResourceStrings, the same name
 					// the release step uses when it copies the version file.
 					string filePath = ConvertPath( patchProject.GetLauncherPreviousVersionPath() + "/" + ResourceStrings.LookupString( -768009428 ) );
 					ModifyRemoveFileFolderPatchInfo( filePath, patchProject.removeFilesFoldersLauncher, patchApplicationInfo );

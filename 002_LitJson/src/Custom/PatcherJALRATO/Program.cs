@@ -18,6 +18,7 @@ namespace Custom.PatcherJALRATO
         /// </summary>
         const string startKey = "-patchfinalize";
         const string jalratoLogFileName = "spclog.txt";
+        const string jalratoIniFileName = "jalrato.ini";
 
         static string curDir, logPath;
         static string jalratoRemoveFileName = "spcinfo.json";
@@ -41,6 +42,7 @@ namespace Custom.PatcherJALRATO
                 // All paths are built from the working directory, so the caller must start this
                 // process inside the install folder.
                 curDir = Environment.CurrentDirectory;
+                TryReadIniFile(Path.Combine(curDir, jalratoIniFileName));
 
                 if (useLog)
                     logPath = Path.Combine(curDir, jalratoLogFileName);
