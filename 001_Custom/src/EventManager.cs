@@ -247,9 +247,9 @@ public sealed partial class EventManager : MonoBehaviour
     /// </summary>
     public static void PushMainThreadEvent(Action callBack)
     {
-        // Only calls from other threads are queued; a call from the main thread, or before
-        // Initialize when the id is still zero and matches no thread, is logged and its callback
-        // dropped, never run.
+        // Only calls from other threads are queued; a call from the main thread is logged and
+        // its callback run at once. Before Initialize the id is still zero and matches no
+        // thread, so every call is queued.
         if (Thread.CurrentThread.ManagedThreadId != mainThreadId)
         {
             lock (threadLock)
@@ -262,6 +262,7 @@ public sealed partial class EventManager : MonoBehaviour
         else
         {
             Debug.Log("PushMainThreadEvent:BEINVOKED___" + callBack.Method.Name);
+            callBack();
         }
     }
 

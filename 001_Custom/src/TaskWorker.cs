@@ -106,7 +106,12 @@ internal sealed class TaskWorker
             if (!stayAwake && pending.Count == 0)
             {
                 isActive = false;
-                wakeEvent.WaitOne(60000);
+                // A task added before isActive was cleared sent no signal, so the count is read
+                // again before the long wait.
+                if (pending.Count == 0)
+                {
+                    wakeEvent.WaitOne(60000);
+                }
                 // isActive is set again by EnsureRunning while the thread waits. Checking it
                 // together with the count avoids exiting when work just arrived.
                 if (!isActive && pending.Count == 0)

@@ -81,12 +81,12 @@ internal static class JsonHelper
 
     private static void ExportFloat(float value, LitJson.JsonWriter writer)
     {
-        writer.Write(string.Format(floatFormat, value), false);
+        writer.Write(string.Format(System.Globalization.CultureInfo.InvariantCulture, floatFormat, value), false);
     }
 
     private static float ImportFloat(System.Object value)
     {
-        return System.Convert.ToSingle(value);
+        return System.Convert.ToSingle(value, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private static void ExportStringHashSet(System.Collections.Generic.HashSet<string> hashSet, LitJson.JsonWriter writer)
@@ -99,7 +99,7 @@ internal static class JsonHelper
         {
             index++;
             writer.Write(entry);
-            if(index < (count-1))
+            if(index < count)
             {
                 writer.WriteArrayObjectSeperator();
             }
@@ -130,13 +130,13 @@ internal static class JsonHelper
 
     private static void ExportDateTime(System.DateTime value, LitJson.JsonWriter writer)
     {
-        writer.Write(value.ToString(dtFormat), true);
+        writer.Write(value.ToString(dtFormat, System.Globalization.CultureInfo.InvariantCulture), true);
     }
 
     private static System.DateTime ImportDateTime(string value)
     {
-        // Parsing uses the current culture.
-        return (System.DateTime)System.Convert.ChangeType(value, System.TypeCode.DateTime);
+        // Written and parsed in the invariant culture, so a file reads the same on every machine.
+        return (System.DateTime)System.Convert.ChangeType(value, System.TypeCode.DateTime, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private static void ExportConverter(System.Object value, LitJson.JsonWriter writer)
@@ -408,7 +408,10 @@ internal static class JsonHelper
             System.IO.Directory.CreateDirectory(path);
         }
 
-        WriteToJson_Internal(path + '/' + fileName, hasSerializeAttribute, false, obj);
+        if (WriteToJson_Internal(path + '/' + fileName, hasSerializeAttribute, false, obj) == false)
+        {
+            throw new System.Exception(string.Format("Write to json failed path: {0} filname: {1}", path, fileName));
+        }
     }
 
     /// <summary>

@@ -126,6 +126,32 @@ public class CoroutineTests
         Frames(4);
         Assert.Equal(2, fired);
         Assert.False(Coroutines.Contains(action));
+
+        // Stopped and started again before the next step, it stays listed once: one fire a cycle.
+        action.Start();
+        Frames(1);
+        action.Stop();
+        action.Start();
+        Frames(9);
+        Assert.Equal(5, fired);
+        action.Stop();
+        Frames(1);
+    }
+
+    [Fact]
+    public void UpdateRoutineStartsAgainAfterAStop()
+    {
+        int polls = 0;
+        var update = new RoutineUpdate(() => ++polls > 0);
+        Assert.True(update.Start());
+        Frames(1);
+        Assert.True(update.Stop());
+        Frames(1);
+        Assert.Equal(1, polls);
+        Assert.True(update.Start());
+        Frames(1);
+        Assert.Equal(2, polls);
+        update.Stop();
     }
 
     [Fact]
@@ -157,10 +183,9 @@ public class CoroutineTests
         Frames(1);
         Assert.Equal(Environment.CurrentManagedThreadId, ranOn);
 
-        // Pushed from the main thread, the callback is dropped.
+        // Pushed from the main thread, the callback runs at once.
         bool ran = false;
         EventManager.PushMainThreadEvent(() => ran = true);
-        Frames(1);
-        Assert.False(ran);
+        Assert.True(ran);
     }
 }

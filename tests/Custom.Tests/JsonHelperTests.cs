@@ -160,6 +160,39 @@ public class JsonHelperTests : IDisposable
     }
 
     [Fact]
+    public void FloatsAndDatesWrittenUnderOneCultureReadUnderAnother()
+    {
+        var obj = new Tagged();
+        obj.ratio = 1.5f;
+        obj.stamp = new DateTime(2024, 5, 6, 7, 8, 9);
+        var comma = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.DateTimeFormat.TimeSeparator = ".";
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = comma;
+        try
+        {
+            Assert.True(JsonHelper.WriteToJson(dir, "culture.json", false, true, false, obj));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+
+        var read = JsonHelper.ReadFromJsonFile(Path.Combine(dir, "culture.json"), true, typeof(Tagged)) as Tagged;
+        Assert.NotNull(read);
+        Assert.Equal(1.5f, read.ratio);
+        Assert.Equal(obj.stamp, read.stamp);
+    }
+
+    [Fact]
+    public void FailedWriteThroughTheVoidOverloadThrows()
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "taken"));
+        Assert.ThrowsAny<Exception>(() => JsonHelper.WriteToJson(dir, "taken", false, false, new List<string> { "/a" }));
+    }
+
+    [Fact]
     public void RemovalListWrittenAsListIsReadAsFinalizerReadsIt()
     {
         var list = new List<string> { "/old.dll", "/Data\\Sub", "/with 'quote'" };

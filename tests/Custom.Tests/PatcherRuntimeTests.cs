@@ -1,6 +1,8 @@
 using System.IO;
 using System.Text;
 using Custom.Coroutines;
+using Custom.Patcher;
+using UnityEngine;
 using Xunit;
 
 public class PatcherRuntimeTests
@@ -38,6 +40,26 @@ public class PatcherRuntimeTests
         Assert.Equal(0f, download.GetProgress());
         handler.CompleteContent();
         File.Delete(path);
+    }
+
+    [Fact]
+    public void DownloadWhoseFinalFlushFailsIsNotCompleted()
+    {
+        var download = new RoutineFileDownLoad(16);
+        IDownloadHandlerHttpRequest handler = download;
+        download.OpenFileStream("/dev/full");
+        Assert.True(handler.ReceiveData(Encoding.ASCII.GetBytes("xxxx"), 4));
+        handler.CompleteContent();
+        Assert.False(download.IsCompleted());
+        download.Reset();
+    }
+
+    [Fact]
+    public void ManagerWithRestartCallbackChecksTheSignatureToo()
+    {
+        typeof(Application).GetProperty("IsQuitRequested").SetValue(null, false);
+        new PatchManager(() => { });
+        Assert.True(Application.IsQuitRequested);
     }
 
     [Fact]

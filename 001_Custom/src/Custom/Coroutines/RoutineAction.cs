@@ -75,8 +75,9 @@ namespace Custom.Coroutines
 
 		public void Stop()
 		{
+			// m_Running stays set until MoveNext sees the request and the scheduler drops this
+			// instance, so a Start before that step does not list it twice.
 			m_StopRequested = true;
-			m_Running = false;
 		}
 
 		public void Reset()

@@ -90,8 +90,9 @@ namespace Custom.Coroutines
 
 		void IDownloadHandlerHttpRequest.CompleteContent()
 		{
-			m_IsCompleted = true;
+			// A stream whose last flush failed is still held, and the download is not completed.
 			CloseFileStream();
+			m_IsCompleted = m_FileStream == null;
 		}
 
 		void IDownloadHandlerHttpRequest.ReceiveContentLengthHeader(long contentLength)

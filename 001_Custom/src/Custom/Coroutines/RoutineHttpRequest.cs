@@ -501,8 +501,8 @@ namespace Custom.Coroutines
             bool accepted = false;
             try {
                 if (m_lastWebErrorCheck) {
-                    // Only these connection-level failures are retried; a timeout or protocol
-                    // error is not.
+                    // Only these connection-level failures are retried; a timeout is not. A
+                    // protocol error that carries a response is judged by its status code below.
                     if (m_lastWebExceptionStatus == ww.WebExceptionStatus.ConnectionClosed ||
                         m_lastWebExceptionStatus == ww.WebExceptionStatus.NameResolutionFailure ||
                         m_lastWebExceptionStatus == ww.WebExceptionStatus.ConnectFailure ||
@@ -611,6 +611,8 @@ namespace Custom.Coroutines
                     // set options
                     setOptionsRequest (webRequest);
                     webRequest.ContentType = m_formContentType;
+                    // The body is not buffered, so its length is sent ahead of it.
+                    webRequest.ContentLength = System.Text.Encoding.ASCII.GetByteCount (m_formFields.ToString ());
 
                     // send to server
                     using (System.IO.Stream requestStream = webRequest.GetRequestStream ()) {
@@ -660,6 +662,8 @@ namespace Custom.Coroutines
                     // error text and the response is closed.
                     ww.HttpWebResponse webResponse = (ww.HttpWebResponse)webException.Response;
                     if (webResponse != null) {
+                        m_statusCode = webResponse.StatusCode;
+                        m_lastWebErrorCheck = false;
                         m_resultNameValues.Add (ResourceStrings.LookupString (-768009983), ((int)webResponse.StatusCode).ToString ());
                         m_resultNameValues.Add (ResourceStrings.LookupString (-768009922), webResponse.StatusDescription);
 
@@ -776,7 +780,7 @@ namespace Custom.Coroutines
                         int bufferSize = m_bufferCopy.Length;
                         int total = 0;
                         int size;
-                        while ((size = bufferedStream.Read (m_buffer, 0, m_bufferSize)) > 0) {
+                        while ((size = bufferedStream.Read (m_buffer, 0, m_buffer.Length)) > 0) {
                             this.m_restartTime = true;
 
                             // Doubling when the data would reach the end; with 1024 bytes held and
@@ -798,7 +802,7 @@ namespace Custom.Coroutines
                     // download handler
                     m_downloadHandler.ReceiveContentLengthHeader (webResponse.ContentLength);
                     int sreadB;
-                    while ((sreadB = bufferedStream.Read (m_buffer, 0, m_bufferSize)) > 0) {
+                    while ((sreadB = bufferedStream.Read (m_buffer, 0, m_buffer.Length)) > 0) {
                         this.m_restartTime = true;
 
                         if (!m_downloadHandler.IsCanceled ()) {

@@ -38,6 +38,7 @@ namespace Custom.Coroutines {
         public bool Stop () {
             if (isActive) {
                 Coroutines.Stop (this, Coroutines.UpdateType.UpdateLoop);
+                isActive = false;
                 return true;
             }
             return false;

@@ -209,7 +209,9 @@ namespace Custom.Patcher {
                     // value null, return false.
                     patchApplicationInfo = JsonHelper.ReadFromJsonFile (filePath, false, typeof (PatchApplicationInfo)) as PatchApplicationInfo;
                     if (patchApplicationInfo != null && patchApplicationInfo.Validate ()) {
-                        Debug.Log (ResourceStrings.LookupString (-768009613) + filePath);
+                        if (logOnOpened) {
+                            Debug.Log (ResourceStrings.LookupString (-768009613) + filePath);
+                        }
                         return true;
                     }
                     else {

@@ -557,6 +557,8 @@ namespace Custom.Patcher
         /// </summary>
         private void FinalCallBack()
         {
+            // CheckRetryOperation has already counted a failure when it cleared isProcessing.
+            bool failureCounted = !this.isProcessing;
             this.isProcessing = false;
             this.totalFiles = null;
             this.fileDownload = null;
@@ -583,7 +585,7 @@ namespace Custom.Patcher
                     }
                 }
             }
-            else if (this.localState == State.Failed)
+            else if (this.localState == State.Failed && !failureCounted)
             {
                 this.mainOperationErrorCount++;
             }
@@ -921,10 +923,10 @@ namespace Custom.Patcher
             ulong memFreeUser;
             if (SystemUtility.GetDiskSpace(Path.GetPathRoot(Environment.CurrentDirectory), out memTotalBytes, out memTotalFree, out memFreeUser))
             {
-                // The whole disk size, not free space, is compared against 5000 MB (5000 × 1024 ×
-                // 1024 = 5,242,880,000 bytes). If disk size cannot be read, only the allocation
+                // The free space this user may take is compared against 5000 MB (5000 × 1024 ×
+                // 1024 = 5,242,880,000 bytes). If disk space cannot be read, only the allocation
                 // test decides.
-                if (memTotalBytes > minimumStorageSpace)
+                if (memFreeUser > minimumStorageSpace)
                 {
                     if (SystemUtility.AllocateMemory())
                     {

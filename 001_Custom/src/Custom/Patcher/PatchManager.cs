@@ -55,6 +55,9 @@ namespace Custom.Patcher
 		{
 			this.OnLauncherRestart = OnLauncherRestart;
 			patchInfo = new PatchInfo();
+			#if !UNITY_EDITOR
+			Bootstrap.CheckSignature();
+			#endif
 		}
 
 		private void FinalInit(bool repair, bool useCoroutine)

@@ -25,8 +25,7 @@ namespace Custom.Patcher
 				Loadingtime.Start();
 				GZIPTools.CompressFile(fpInput , fpCompressed);
 				Loadingtime.Stop();
-				// Elapsed.Seconds is only the seconds part, so a 75-second run logs 15.
-				UnityEngine.Debug.Log("Loading Time:" + Loadingtime.Elapsed.Seconds);
+				UnityEngine.Debug.Log("Loading Time:" + Loadingtime.Elapsed.TotalSeconds);
 			}
 			catch (Exception ex)
 			{
@@ -51,7 +50,7 @@ namespace Custom.Patcher
 				Loadingtime.Start();
 				GZIPTools.DecompressFile(fpCompressed, fpInput);
 				Loadingtime.Stop();
-				UnityEngine.Debug.Log("Loading Time:" + Loadingtime.Elapsed.Seconds);
+				UnityEngine.Debug.Log("Loading Time:" + Loadingtime.Elapsed.TotalSeconds);
 			}
 			catch (Exception ex)
 			{
@@ -61,8 +60,8 @@ namespace Custom.Patcher
 
 		/// <summary>
 		/// Unpacks every compressed full file of the current version into a clean CompressedBuild
-		/// folder and compares each one. The first missing file or a cancel stops the run with no
-		/// EndProgress call, since return leaves the method.
+		/// folder and compares each one. The first missing file or a cancel stops the run, and
+		/// EndProgress still closes the progress bar.
 		/// </summary>
 		public static void TestCompressedBuild(bool isLauncher, PatchProject patchProject)
 		{
@@ -90,7 +89,7 @@ namespace Custom.Patcher
 						{
 							progressTracker.updateInterval = 0;
 							if (progressTracker.isCanceled)
-								return;
+								break;
 							var fileInfo = patchApplicationInfo.patchFilesInfo[i];
 							// fileInfo.filePath is appended with no separator, so it is expected
 							// to begin with a slash.
@@ -98,7 +97,7 @@ namespace Custom.Patcher
 							if (File.Exists(compressedFilePath) == false)
 							{
 								UnityEngine.Debug.Log("the file not exist :" + compressedFilePath);
-								return;
+								break;
 							}
 							var decompressedFilePath = PatchUtility.ConvertPath(decompressedFolderPath + fileInfo.filePath);
 							var decompressedFilePathDirectory = PatchUtility.ConvertPath(Path.GetDirectoryName(decompressedFilePath));
@@ -165,7 +164,7 @@ namespace Custom.Patcher
 						var previousVersionPath = isLauncher ? patchProject.GetLauncherPreviousVersionBuildPath() : patchProject.GetApplicationPreviousVersionBuildPath();
 						progressTracker.useEditor = true;
 						progressTracker.updateInterval = 0;
-						// Unlike TestCompressedBuild, cancel and missing files use break, so the
+						// As in TestCompressedBuild, cancel and missing files use break, so the
 						// done log and EndProgress still run.
 						for (int i = 0; i < patchApplicationInfo.patchFilesInfo.Length; ++i)
 						{
@@ -183,9 +182,9 @@ namespace Custom.Patcher
 								UnityEngine.Debug.Log("the file not exist :" + compressedFilePath);
 								break;
 							}
-							// The previous file must exist even for full-file entries, so a file
-							// new in this version stops the test.
-							if (File.Exists(previousFilePath) == false)
+							// Only delta entries are rebuilt from the previous file, so a full-file
+							// entry for a file new in this version needs none.
+							if (!fileInfo.updateFileOnly && File.Exists(previousFilePath) == false)
 							{
 								UnityEngine.Debug.Log("the previous file not exist :" + previousFilePath);
 								break;

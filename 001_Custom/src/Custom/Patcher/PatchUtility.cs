@@ -267,8 +267,7 @@ namespace Custom.Patcher
 				// must use '/' to match, since only the file path is converted here.
 				string filePath = filePathConverted.Replace( rootPath, string.Empty );
 				
-				// The relative file path is checked here, but folders below are checked by their
-				// full converted path; ignore entries must match whichever form applies.
+				// Files here and folders below are checked by their root-relative path.
 				if ( pathExceptionsHash.Contains(filePath) )
 				{
 					continue;
@@ -305,7 +304,7 @@ namespace Custom.Patcher
 			
 			for (int i = 0; i < directories.Length; i++) 
 			{
-				string pathnExcept = ConvertPath( directories[i] );
+				string pathnExcept = ConvertPath( directories[i] ).Replace( rootPath, string.Empty );
 				
 				if ( pathExceptionsHash.Contains(pathnExcept) )
 				{
@@ -1291,6 +1290,10 @@ namespace Custom.Patcher
 				{
 					numberCountProcess += processes.Length;
 					validRunning = true;
+					foreach ( Process process in processes )
+					{
+						process.Dispose();
+					}
 				}
 			}
 
