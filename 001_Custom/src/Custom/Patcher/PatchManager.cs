@@ -51,13 +51,9 @@ namespace Custom.Patcher
 			#endif
 		}
 
-		public PatchManager(System.Action OnLauncherRestart)
+		public PatchManager(System.Action OnLauncherRestart) : this()
 		{
 			this.OnLauncherRestart = OnLauncherRestart;
-			patchInfo = new PatchInfo();
-			#if !UNITY_EDITOR
-			Bootstrap.CheckSignature();
-			#endif
 		}
 
 		private void FinalInit(bool repair, bool useCoroutine)
