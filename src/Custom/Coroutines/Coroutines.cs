@@ -78,7 +78,7 @@ namespace Custom.Coroutines
 
 		private static double m_ElapsedTime;
 		private static float m_ElapsedTimeSingle;
-		private static double m_TimePassed2;
+		private static double m_NextSlowUpdateTime;
 
 		public static Coroutines Instance
 		{
@@ -139,12 +139,12 @@ namespace Custom.Coroutines
 				UpdateIEnumerators(m_IECUpdateLoopRoutines);
 			}
 
-			// m_TimePassed2 is the next due time. With elapsed 5.03, the slow lists run now and
+			// m_NextSlowUpdateTime is the next due time. With elapsed 5.03, the slow lists run now and
 			// not again until elapsed exceeds 5.13. If the clock jumps ahead, they still run only
 			// once per call.
-			if (m_ElapsedTime > m_TimePassed2)
+			if (m_ElapsedTime > m_NextSlowUpdateTime)
 			{
-				m_TimePassed2 = m_ElapsedTime + 0.1;
+				m_NextSlowUpdateTime = m_ElapsedTime + 0.1;
 
 				if (m_IEUpdateLoopRoutinesSlow.Count > 0)
 				{
@@ -249,15 +249,15 @@ namespace Custom.Coroutines
 				{
 					try
 					{
-					    IEnumerator obj = coroutineData.Model(); 
-						IEnumerator subEnum = obj.Current as IEnumerator;
+					    IEnumerator routine = coroutineData.Routine(); 
+						IEnumerator subEnum = routine.Current as IEnumerator;
 						
 						if (subEnum != null && MoveNext(subEnum))
 						{
 							continue;
 						}
 							
-						if (!obj.MoveNext())
+						if (!routine.MoveNext())
 						{
 							Remove(i--, routines);
 						}
@@ -312,7 +312,7 @@ namespace Custom.Coroutines
 		/// <summary>
 		/// Checks if the coroutine is currently running
 		/// </summary>
-		public static bool Contains(IEnumerator numerator, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
+		public static bool Contains(IEnumerator routine, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
 		{
 			// Matches by reference. A routine cancelled by Stop has already been nulled in place,
 			// so it reports false right away, before the next pass clears the slot.
@@ -320,15 +320,15 @@ namespace Custom.Coroutines
 			
 			if(updateType == Coroutines.UpdateType.UpdateLoop)
 			{
-				isRunning = m_IEUpdateLoopRoutines.Contains(numerator);
+				isRunning = m_IEUpdateLoopRoutines.Contains(routine);
 			}
 			else if(updateType == Coroutines.UpdateType.UpdateLoopSlow)
 			{
-				isRunning = m_IEUpdateLoopRoutinesSlow.Contains(numerator);
+				isRunning = m_IEUpdateLoopRoutinesSlow.Contains(routine);
 			}
 			else
 			{
-				isRunning = m_IEPhysicsLoopRoutines.Contains(numerator);
+				isRunning = m_IEPhysicsLoopRoutines.Contains(routine);
 			}
 			
 			return isRunning;
@@ -418,39 +418,39 @@ namespace Custom.Coroutines
 		/// per call. The enumerator is returned so the caller can keep it as a handle for Stop and
 		/// Contains.
 		/// </summary>
-		public static IEnumerator Start(IEnumerator numerator, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
+		public static IEnumerator Start(IEnumerator routine, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
 		{  
 			if (updateType == Coroutines.UpdateType.UpdateLoop)
 			{
-				m_IEUpdateLoopRoutines.Add(numerator);
+				m_IEUpdateLoopRoutines.Add(routine);
 			}
 			else if (updateType == Coroutines.UpdateType.UpdateLoopSlow)
 			{
-				m_IEUpdateLoopRoutinesSlow.Add(numerator);
+				m_IEUpdateLoopRoutinesSlow.Add(routine);
 			}
 			else
 			{
-				m_IEPhysicsLoopRoutines.Add(numerator);
+				m_IEPhysicsLoopRoutines.Add(routine);
 			} 
 
-			return numerator; 
+			return routine; 
 		}
 
-		public static bool Stop(IEnumerator numerator, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
+		public static bool Stop(IEnumerator routine, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
 		{
 			bool wasRunning = false;
 			
 			if (updateType == Coroutines.UpdateType.UpdateLoop)
 			{
-				wasRunning = RemoveRoutine(numerator, m_IEUpdateLoopRoutines);
+				wasRunning = RemoveRoutine(routine, m_IEUpdateLoopRoutines);
 			}
 			else if (updateType == Coroutines.UpdateType.UpdateLoopSlow)
 			{
-				wasRunning = RemoveRoutine(numerator, m_IEUpdateLoopRoutinesSlow);
+				wasRunning = RemoveRoutine(routine, m_IEUpdateLoopRoutinesSlow);
 			}
 			else
 			{
-				wasRunning = RemoveRoutine(numerator, m_IEPhysicsLoopRoutines);
+				wasRunning = RemoveRoutine(routine, m_IEPhysicsLoopRoutines);
 			}
 			
 			return wasRunning;
@@ -461,12 +461,12 @@ namespace Custom.Coroutines
 		/// does not shift indices under the loop that is advancing the list. The next pass drops
 		/// the null. Only the first occurrence is cleared.
 		/// </summary>
-		static bool RemoveRoutine(IEnumerator numerator, List<IEnumerator> routines)
+		static bool RemoveRoutine(IEnumerator routine, List<IEnumerator> routines)
 		{
 			var count = routines.Count;
 			for (int i = 0; i < count; i++)
 			{
-				if (routines[i] == numerator)
+				if (routines[i] == routine)
 				{
 					routines[i] = null; 
 					return true;
@@ -480,7 +480,7 @@ namespace Custom.Coroutines
 		/// Starts the coroutine and keeps a reference to the method that was used to start it
 		/// Example : Coroutines.Start("CustomCoroutineExample", this, CustomCoroutineExample());  
 		/// </summary>
-		public static void Start<T>(string methodName, T classObject, IEnumerator numerator, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop) where T : class
+		public static void Start<T>(string methodName, T classObject, IEnumerator routine, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop) where T : class
 		{
 			// A null owner is ignored and no routine is started, so named routines always have a
 			// non-null owner to match on.
@@ -491,15 +491,15 @@ namespace Custom.Coroutines
 		 
 			if (updateType == Coroutines.UpdateType.UpdateLoop)
 			{
-				m_IECUpdateLoopRoutines.Add(new NamedRoutine(methodName, classObject, numerator));
+				m_IECUpdateLoopRoutines.Add(new NamedRoutine(methodName, classObject, routine));
 			}
 			else if (updateType == Coroutines.UpdateType.UpdateLoopSlow)
 			{
-				m_IECUpdateLoopRoutinesSlow.Add(new NamedRoutine(methodName, classObject, numerator));
+				m_IECUpdateLoopRoutinesSlow.Add(new NamedRoutine(methodName, classObject, routine));
 			}
 			else
 			{
-				m_IECPhysicsLoopRoutines.Add(new NamedRoutine(methodName, classObject, numerator));
+				m_IECPhysicsLoopRoutines.Add(new NamedRoutine(methodName, classObject, routine));
 			}
 		}
 
@@ -507,19 +507,19 @@ namespace Custom.Coroutines
 		/// Starts the coroutine and keeps a reference to the method that was used to start it
 		/// Example : Coroutines.Start("CustomCoroutineExample", CustomCoroutineExample());
 		/// </summary>
-		public static void Start(string methodName, IEnumerator numerator, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
+		public static void Start(string methodName, IEnumerator routine, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
 		{
 			if(updateType == Coroutines.UpdateType.UpdateLoop)
 			{
-				m_IECUpdateLoopRoutines.Add(new NamedRoutine(methodName, m_Instance, numerator));
+				m_IECUpdateLoopRoutines.Add(new NamedRoutine(methodName, m_Instance, routine));
 			}
 			else if (updateType == Coroutines.UpdateType.UpdateLoopSlow)
 			{
-				m_IECUpdateLoopRoutinesSlow.Add(new NamedRoutine(methodName, m_Instance, numerator));
+				m_IECUpdateLoopRoutinesSlow.Add(new NamedRoutine(methodName, m_Instance, routine));
 			}
 			else
 			{
-				m_IECPhysicsLoopRoutines.Add(new NamedRoutine(methodName, m_Instance, numerator));
+				m_IECPhysicsLoopRoutines.Add(new NamedRoutine(methodName, m_Instance, routine));
 			}
 		}
 
@@ -646,19 +646,19 @@ namespace Custom.Coroutines
 		/// The returned enumerator is not in any list until the delay has passed. Contains reports
 		/// false for it meanwhile, and Stop on it cannot cancel the pending start.
 		/// </summary>
-		public static IEnumerator StartDelayed(IEnumerator numerator, double seconds, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
+		public static IEnumerator StartDelayed(IEnumerator routine, double seconds, Coroutines.UpdateType updateType = Coroutines.UpdateType.UpdateLoop)
 		{
-			Start(WaitForRoutine(numerator, seconds, updateType), updateType);
-			return numerator;
+			Start(WaitForRoutine(routine, seconds, updateType), updateType);
+			return routine;
 		}
 
 		/// <summary>
 		/// El delay se hace a la routina que indicamos
 		/// </summary>
-		static IEnumerator WaitForRoutine(IEnumerator numerator, double seconds, Coroutines.UpdateType updateType)
+		static IEnumerator WaitForRoutine(IEnumerator routine, double seconds, Coroutines.UpdateType updateType)
 		{
 			yield return new RoutineWait(seconds);
-			Start(numerator, updateType);
+			Start(routine, updateType);
 		}
 
 		#endregion
@@ -672,7 +672,7 @@ namespace Custom.Coroutines
 				m_Enumerator = routine;
 			}
 			
-			public IEnumerator Model()
+			public IEnumerator Routine()
 			{
 				return m_Enumerator;
 			}

@@ -74,16 +74,16 @@ namespace Custom.Coroutines
 		{
 			// Reset clears the override, so its state is captured first and restored after the
 			// file is recreated.
-			var overri = m_OverridedContentLength;
+			var isOverridden = m_OverridedContentLength;
 			var length = m_ContentLength;
 			Reset();
 			// FileMode.Create truncates, so a retry restarts the file from zero. OpenFileStream
 			// must have set the path before any retry.
 			m_FileStream = new BufferedStream(new FileStream(m_FilePath, FileMode.Create, FileAccess.Write), m_BufferSize);
 
-			if (overri)
+			if (isOverridden)
 			{
-				m_OverridedContentLength = overri;
+				m_OverridedContentLength = isOverridden;
 				Interlocked.Exchange(ref m_ContentLength, length);
 			}
 		}

@@ -4,7 +4,7 @@ using UThreadPools;
 using System.Collections.Specialized;
 
 using System.Threading;
-using ww = System.Net;
+using System.Net;
 
 // 
 // Multi-threaded routine to download http files or get http server information
@@ -71,7 +71,7 @@ namespace Custom.Coroutines
         private int m_readWriteTimeout = 20 * 1000;
         private bool m_useSingleThreadPool = true;
         private bool m_allowRedirect = false;
-        private ww.DecompressionMethods m_decompressMethod = ww.DecompressionMethods.None;
+        private DecompressionMethods m_decompressMethod = DecompressionMethods.None;
         private bool m_keepAlive = true;
         private int m_tryCount = 0;
         private System.Threading.AutoResetEvent m_autoResetEvent;
@@ -81,7 +81,7 @@ namespace Custom.Coroutines
         /// an HTTP response (status code checked).
         /// </summary>
         private bool m_lastWebErrorCheck = false;
-        private ww.WebExceptionStatus m_lastWebExceptionStatus;
+        private WebExceptionStatus m_lastWebExceptionStatus;
         private IDownloadHandlerHttpRequest m_downloadHandler;
         /// <summary>
         /// m_buffer receives each stream read; m_bufferCopy gathers the whole body when there is no
@@ -91,7 +91,7 @@ namespace Custom.Coroutines
         private byte[] m_bufferCopy;
         private int m_bufferSize = 1024;
         private bool m_taskStarted = false;
-        private ww.HttpStatusCode m_statusCode;
+        private HttpStatusCode m_statusCode;
         /// <summary>
         /// Volatile because the pool thread writes it while the main thread polls HasError.
         /// </summary>
@@ -159,7 +159,7 @@ namespace Custom.Coroutines
         }
 
         // Descomprimir en linea
-        public ww.DecompressionMethods DecompressMethod {
+        public DecompressionMethods DecompressMethod {
             set {
                 this.m_decompressMethod = value;
             }
@@ -225,7 +225,7 @@ namespace Custom.Coroutines
         }
 
         // Tiempo maximo de espera al iniciar la descarga, en base al tiempo de conexion
-        private float m_mayTimeout () {
+        private float maxTimeout () {
             // Watchdog limit in seconds for the whole wait, with 15 seconds of slack; with the
             // defaults (15000 + 20000) / 1000 + 15 gives 50 seconds.
             return (m_timeout + this.m_readWriteTimeout) / 1000f + 15f;
@@ -235,16 +235,14 @@ namespace Custom.Coroutines
         public int Timeout {
             set {
                 // Given in seconds; 15 becomes 15000 ms for HttpWebRequest.Timeout.
-                int timeout = value * 1000;
-                this.m_timeout = timeout;
+                this.m_timeout = value * 1000;
             }
         }
 
         // Tiempo maximo en milisegundos que el servidor tiene para responder al stream.
         public int ReadWriteTimeout {
             set {
-                int timeout = value * 1000;
-                this.m_readWriteTimeout = timeout;
+                this.m_readWriteTimeout = value * 1000;
             }
         }
 
@@ -299,7 +297,7 @@ namespace Custom.Coroutines
                 if (m_taskStarted) {
                     // The worker sets m_restartTime on each attempt and each block read, so the
                     // start time moves forward while data keeps arriving and only a stall counts
-                    // toward m_mayTimeout.
+                    // toward maxTimeout.
                     if (m_restartTime) {
                         m_task.ResetStartTime ();
                         this.m_restartTime = false;
@@ -307,7 +305,7 @@ namespace Custom.Coroutines
 
                     // Returning false on timeout ends the wait only; the worker thread is not
                     // stopped and may still write results later.
-                    if (m_task.IsExecuting && !m_task.HasTimeOut (m_mayTimeout ())) {
+                    if (m_task.IsExecuting && !m_task.HasTimeOut (maxTimeout ())) {
                         keepWaiting = true;
                     }
                 }
@@ -372,20 +370,20 @@ namespace Custom.Coroutines
         /// <returns></returns>
         public bool TryReadValue<T> (string key, out T value) {
             bool isSuccess = false;
-            T n = default (T);
+            T result = default (T);
             try {
                 // The stored value is a string, so ChangeType parses it; a failed conversion is
                 // logged and returns false with default(T).
-                object ss = m_resultNameValues.Get (key);
-                if (ss != null) {
-                    n = (T)System.Convert.ChangeType (ss, typeof (T));
+                object stored = m_resultNameValues.Get (key);
+                if (stored != null) {
+                    result = (T)System.Convert.ChangeType (stored, typeof (T));
                     isSuccess = true;
                 }
             } catch {
                 Debug.Log (ResourceStrings.LookupString (-768010063));
             }
 
-            value = n;
+            value = result;
             return isSuccess;
         }
 
@@ -432,8 +430,8 @@ namespace Custom.Coroutines
         /// <summary>
         /// Tarea asyncorina
         /// </summary>
-        /// <param name="onReceivedData"></param>
-        private void onRun (object onReceivedData) {
+        /// <param name="state"></param>
+        private void onRun (object state) {
             // The first attempt always runs; after that cycleDecision allows a retry only after a
             // failure, up to m_tryCount attempts in all.
             int cycle = 0;
@@ -503,15 +501,15 @@ namespace Custom.Coroutines
                 if (m_lastWebErrorCheck) {
                     // Only these connection-level failures are retried; a timeout is not. A
                     // protocol error that carries a response is judged by its status code below.
-                    if (m_lastWebExceptionStatus == ww.WebExceptionStatus.ConnectionClosed ||
-                        m_lastWebExceptionStatus == ww.WebExceptionStatus.NameResolutionFailure ||
-                        m_lastWebExceptionStatus == ww.WebExceptionStatus.ConnectFailure ||
-                        m_lastWebExceptionStatus == ww.WebExceptionStatus.SecureChannelFailure) {
+                    if (m_lastWebExceptionStatus == WebExceptionStatus.ConnectionClosed ||
+                        m_lastWebExceptionStatus == WebExceptionStatus.NameResolutionFailure ||
+                        m_lastWebExceptionStatus == WebExceptionStatus.ConnectFailure ||
+                        m_lastWebExceptionStatus == WebExceptionStatus.SecureChannelFailure) {
                         accepted = true;
                     } //fin
                 } else {
-                    if (m_statusCode == ww.HttpStatusCode.GatewayTimeout ||
-                        m_statusCode == ww.HttpStatusCode.RequestTimeout) {
+                    if (m_statusCode == HttpStatusCode.GatewayTimeout ||
+                        m_statusCode == HttpStatusCode.RequestTimeout) {
                         accepted = true;
                     } //fin
                 } //fin
@@ -531,7 +529,7 @@ namespace Custom.Coroutines
             return accepted;
         }
 
-        private void setOptionsRequest (ww.HttpWebRequest httpWebRequest) {
+        private void setOptionsRequest (HttpWebRequest httpWebRequest) {
             httpWebRequest.Timeout = m_timeout;
             httpWebRequest.ReadWriteTimeout = m_readWriteTimeout;
             httpWebRequest.AutomaticDecompression = m_decompressMethod;
@@ -599,13 +597,13 @@ namespace Custom.Coroutines
         /// <param name="httpMethod"></param>
         /// <returns></returns>
         private string dispatcher (string httpMethod) {
-            ww.HttpWebRequest webRequest = null;
+            HttpWebRequest webRequest = null;
 
             if (m_formFields != null && m_formFields.Count > 0) {
                 // Only POST sends the form in the body; other methods add it to the URL as a query
                 // string.
                 if (httpMethod == ResourceStrings.LookupString (-768010027)) {
-                    webRequest = (ww.HttpWebRequest)ww.HttpWebRequest.Create (m_uri);
+                    webRequest = (HttpWebRequest)HttpWebRequest.Create (m_uri);
                     webRequest.Method = httpMethod;
 
                     // set options
@@ -623,7 +621,7 @@ namespace Custom.Coroutines
                     // Built from OriginalString, so the form text is appended exactly as the
                     // caller wrote the URI.
                     string newUri = m_uri.OriginalString + ResourceStrings.LookupString (-768009964) + m_formFields.ToString ();
-                    webRequest = (ww.HttpWebRequest)ww.HttpWebRequest.Create (newUri);
+                    webRequest = (HttpWebRequest)HttpWebRequest.Create (newUri);
                     webRequest.Method = httpMethod;
 
                     // set options
@@ -631,14 +629,14 @@ namespace Custom.Coroutines
                     webRequest.ContentType = m_formContentType;
                 }
             } else {
-                webRequest = (ww.HttpWebRequest)ww.HttpWebRequest.Create (m_uri);
+                webRequest = (HttpWebRequest)HttpWebRequest.Create (m_uri);
                 webRequest.Method = httpMethod;
 
                 // set options
                 setOptionsRequest (webRequest);
             } //fin
 
-            return repTask (webRequest);
+            return readResponseText (webRequest);
         }
 
         /// <summary>
@@ -649,9 +647,9 @@ namespace Custom.Coroutines
             m_lastWebErrorCheck = false;
             string response = string.Empty;
             // msg error
-            if (ex is ww.WebException) {
+            if (ex is WebException) {
                 try {
-                    ww.WebException webException = (ww.WebException)ex;
+                    WebException webException = (WebException)ex;
                     m_lastWebExceptionStatus = webException.Status;
                     m_lastWebErrorCheck = true;
                     // Added to whatever read already stored, so on a mid-stream failure the
@@ -660,7 +658,7 @@ namespace Custom.Coroutines
 
                     // A protocol error carries the server response; its body is read into the
                     // error text and the response is closed.
-                    ww.HttpWebResponse webResponse = (ww.HttpWebResponse)webException.Response;
+                    HttpWebResponse webResponse = (HttpWebResponse)webException.Response;
                     if (webResponse != null) {
                         m_statusCode = webResponse.StatusCode;
                         m_lastWebErrorCheck = false;
@@ -705,7 +703,7 @@ namespace Custom.Coroutines
         /// </summary>
         /// <param name="webRequest"></param>
         /// <returns></returns>
-        private string repTask (ww.WebRequest webRequest) {
+        private string readResponseText (WebRequest webRequest) {
             int size = read (webRequest);
             if (size > 0) {
                 // Only the first size bytes are valid; the rest of the buffer holds older data.
@@ -720,7 +718,7 @@ namespace Custom.Coroutines
         /// </summary>
         /// <param name="webRequest"></param>
         /// <returns></returns>
-        private int read (ww.WebRequest webRequest) {
+        private int read (WebRequest webRequest) {
 
             if (m_buffer == null) {
                 m_buffer = new byte[this.m_bufferSize];
@@ -731,9 +729,9 @@ namespace Custom.Coroutines
 
             // Reset before GetResponse so a throw leaves no status code from a previous attempt
             // for decisionMaker to see.
-            m_statusCode = ww.HttpStatusCode.Unused;
+            m_statusCode = HttpStatusCode.Unused;
 
-            using (ww.HttpWebResponse webResponse = (ww.HttpWebResponse)webRequest.GetResponse ()) {
+            using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse ()) {
                 m_statusCode = webResponse.StatusCode;
 
                 m_resultNameValues.Clear ();
@@ -742,7 +740,7 @@ namespace Custom.Coroutines
 
                 // For any non-OK status the body is skipped and a prefixed text is returned, which
                 // requestMethod reads as a failure.
-                if (webResponse.StatusCode != ww.HttpStatusCode.OK) {
+                if (webResponse.StatusCode != HttpStatusCode.OK) {
                     byte[] arrayNewBufferCopy = System.Text.Encoding.UTF8.GetBytes (
                         ResourceStrings.LookupString (-768009709) +
                         webResponse.StatusCode.ToString ()
@@ -801,15 +799,15 @@ namespace Custom.Coroutines
 
                     // download handler
                     m_downloadHandler.ReceiveContentLengthHeader (webResponse.ContentLength);
-                    int sreadB;
-                    while ((sreadB = bufferedStream.Read (m_buffer, 0, m_buffer.Length)) > 0) {
+                    int bytesRead;
+                    while ((bytesRead = bufferedStream.Read (m_buffer, 0, m_buffer.Length)) > 0) {
                         this.m_restartTime = true;
 
                         if (!m_downloadHandler.IsCanceled ()) {
                             // A false result from the handler or a cancel stops the read and
                             // records the handler type; the attempt still returns 0 and is not
                             // marked failed.
-                            if (!m_downloadHandler.ReceiveData (m_buffer, sreadB)) {
+                            if (!m_downloadHandler.ReceiveData (m_buffer, bytesRead)) {
                                 m_resultNameValues.Add (ResourceStrings.LookupString (-768009719),
                                     ResourceStrings.LookupString (-768009672) +
                                     m_downloadHandler.GetType ().FullName);
