@@ -318,7 +318,7 @@ namespace Custom.Patcher
         /// <returns></returns>
         private bool LaunchOtherProgram(StringBuilder processInfo)
         {
-            bool adminRightsGranted = false;
+            bool launched = false;
             try
             {
                 string processFullName = PatchUtility.ConvertPath(this.rootPath + "/" + ResourceStrings.LookupString(-768011791));
@@ -328,7 +328,7 @@ namespace Custom.Patcher
                 {
                     if (this.CheckProcess(process))
                     {
-                        adminRightsGranted = true;
+                        launched = true;
                     }
                 }
             }
@@ -336,7 +336,7 @@ namespace Custom.Patcher
             {
                 Debug.LogException(ex);
             }
-            return adminRightsGranted;
+            return launched;
         }
 
         /// <summary>
@@ -825,16 +825,15 @@ namespace Custom.Patcher
                     {
                         yield return this.httpDownloader;
 
-                        // The flag is true when the byte counts agree, despite its name; the
-                        // download fails unless the request finished without error and all
+                        // The download fails unless the request finished without error and all
                         // expected bytes arrived.
-                        bool sizeMismatch = this.downloadFile.ContentLength == this.downloadFile.ContentReceived;
-                        if (!this.httpDownloader.IsDone || this.httpDownloader.HasError || !sizeMismatch)
+                        bool sizesMatch = this.downloadFile.ContentLength == this.downloadFile.ContentReceived;
+                        if (!this.httpDownloader.IsDone || this.httpDownloader.HasError || !sizesMatch)
                         {
                             downloadFailed = true;
                         }
 
-                        if (!this.httpDownloader.HasError && !sizeMismatch)
+                        if (!this.httpDownloader.HasError && !sizesMatch)
                         {
                             Debug.Log(string.Format(ResourceStrings.LookupString(-768008665), this.downloadFile.ContentLength, this.downloadFile.ContentReceived));
                         }
@@ -955,9 +954,9 @@ namespace Custom.Patcher
 
             //Input
             bool processDifferential = (bool)data[0];
-            string filePath = (string)data[1];
-            string ppfPath = (string)data[2];
-            string tempPath = (string)data[3];
+            string sourcePath = (string)data[1];
+            string compressedPath = (string)data[2];
+            string targetPath = (string)data[3];
 
             try
             {
@@ -966,20 +965,20 @@ namespace Custom.Patcher
                     // The delta is first decompressed next to the output, then applied to the old
                     // file to produce the new one; intermediate and compressed files are deleted
                     // only after both steps succeed.
-                    string deltaPath = tempPath + DeltaExtension;
-                    if (GZIPTools.DecompressFile(ppfPath, deltaPath) && OctoDiffTools.ApplyDeltaFile(filePath, deltaPath, tempPath))
+                    string deltaPath = targetPath + DeltaExtension;
+                    if (GZIPTools.DecompressFile(compressedPath, deltaPath) && OctoDiffTools.ApplyDeltaFile(sourcePath, deltaPath, targetPath))
                     {
                         isDiffWritten = true;
 
                         PatchUtility.DeleteFile(deltaPath);
-                        PatchUtility.DeleteFile(ppfPath);
+                        PatchUtility.DeleteFile(compressedPath);
                     }
                 }
-                else if (GZIPTools.DecompressFile(ppfPath, tempPath))
+                else if (GZIPTools.DecompressFile(compressedPath, targetPath))
                 {
                     isDiffWritten = true;
 
-                    PatchUtility.DeleteFile(ppfPath);
+                    PatchUtility.DeleteFile(compressedPath);
                 }
             }
             catch (Exception ex)
@@ -1081,17 +1080,17 @@ namespace Custom.Patcher
         /// <summary>
         /// This only check if a single compressed file has different size or hash
         /// </summary>
-        /// <param name="compressedPath"></param>
-        /// <param name="fullCompare"></param>
+        /// <param name="rootPath"></param>
+        /// <param name="isDiffFile"></param>
         /// <param name="fileInfo"></param>
         /// <returns></returns>
         [DebuggerHidden]
-        private IEnumerator RebuildCheckFilesInBackground(string compressedPath, bool fullCompare, PatchFileInfo fileInfo)
+        private IEnumerator RebuildCheckFilesInBackground(string rootPath, bool isDiffFile, PatchFileInfo fileInfo)
         {
             object[] taskArgs = new object[5];
-            taskArgs[0] = compressedPath;
+            taskArgs[0] = rootPath;
             taskArgs[1] = fileInfo;
-            taskArgs[2] = fullCompare;
+            taskArgs[2] = isDiffFile;
             taskArgs[3] = false;
             taskArgs[4] = false;
 
@@ -1121,11 +1120,11 @@ namespace Custom.Patcher
             //input
             string filePath = (string)data[0];
             PatchFileInfo patchFileInfo = (PatchFileInfo)data[1];
-            bool useExplicitfileinfoList = (bool)data[2];
+            bool isDiffFile = (bool)data[2];
 
             try
             {
-                if (!PatchUtility.CompareCompressedFile(filePath, useExplicitfileinfoList, patchFileInfo))
+                if (!PatchUtility.CompareCompressedFile(filePath, isDiffFile, patchFileInfo))
                 {
                     isFileDifferenceMismatch = true;
                 }
@@ -1182,11 +1181,11 @@ namespace Custom.Patcher
             //input
             string filePath = (string)data[0];
             PatchFileInfo patchFileInfo = (PatchFileInfo)data[1];
-            bool useExplicitfileinfoList = (bool)data[2];
+            bool compareHash = (bool)data[2];
 
             try
             {
-                if (!PatchUtility.CompareFile(filePath, patchFileInfo, useExplicitfileinfoList))
+                if (!PatchUtility.CompareFile(filePath, patchFileInfo, compareHash))
                 {
                     isFileDifferenceMismatch = true;
                 }
@@ -1205,18 +1204,18 @@ namespace Custom.Patcher
         /// Check if the files defined in a file info list, from a root path, match.
         /// </summary>
         /// <param name="basePath"></param>
-        /// <param name="verifyExisting"></param>
+        /// <param name="compareHash"></param>
         /// <param name="files"></param>
-        /// <param name="fullCompare"></param>
+        /// <param name="skipMissingFiles"></param>
         /// <returns></returns>
         [DebuggerHidden]
-        private IEnumerator FileCheckCondition(string basePath, bool verifyExisting, PatchFileInfo[] files, bool fullCompare)
+        private IEnumerator FileCheckCondition(string basePath, bool compareHash, PatchFileInfo[] files, bool skipMissingFiles)
         {
             object[] taskArgs = new object[6];
             taskArgs[0] = basePath;
             taskArgs[1] = files;
-            taskArgs[2] = verifyExisting;
-            taskArgs[3] = fullCompare;
+            taskArgs[2] = compareHash;
+            taskArgs[3] = skipMissingFiles;
             taskArgs[4] = false;
             taskArgs[5] = false;
 
@@ -1227,12 +1226,12 @@ namespace Custom.Patcher
                 yield return null;
             }
 
-            // Despite its name this value is true only when the worker threw nothing and found no
-            // mismatch, so callers treat true as "all files match".
-            bool mismatchFound = object.Equals(taskArgs[4], false) && object.Equals(taskArgs[5], false);
+            // True only when the worker threw nothing and found no mismatch, so callers treat true
+            // as "all files match".
+            bool allMatch = object.Equals(taskArgs[4], false) && object.Equals(taskArgs[5], false);
             task.Clear();
 
-            yield return mismatchFound;
+            yield return allMatch;
         }
 
         private void FileCheckThread(object arguments)
@@ -1245,8 +1244,8 @@ namespace Custom.Patcher
             //Input
             string path = (string)data[0];
             PatchFileInfo[] patchFileInfo = (PatchFileInfo[])data[1];
-            bool useExplicitfileinfoList = (bool)data[2];
-            bool bypassDataFolder = (bool)data[3];
+            bool compareHash = (bool)data[2];
+            bool skipMissingFiles = (bool)data[3];
 
             try
             {
@@ -1261,16 +1260,16 @@ namespace Custom.Patcher
 
                     // In this mode files missing on disk are skipped and only existing ones are
                     // compared.
-                    if (bypassDataFolder)
+                    if (skipMissingFiles)
                     {
-                        string dataFolderPath = PatchUtility.ConvertPath(path + patchFileInfo[i].filePath);
-                        if (!File.Exists(dataFolderPath))
+                        string filePath = PatchUtility.ConvertPath(path + patchFileInfo[i].filePath);
+                        if (!File.Exists(filePath))
                         {
                             continue;
                         }
                     }
 
-                    if (!PatchUtility.CompareFile(path, patchFileInfo[i], useExplicitfileinfoList))
+                    if (!PatchUtility.CompareFile(path, patchFileInfo[i], compareHash))
                     {
                         isFileDifferenceMismatch = true;
                         break;
@@ -1457,8 +1456,8 @@ namespace Custom.Patcher
                 yield break;
             }
 
-            // Every catalogued file in the patch folder is verified; the last argument turns on
-            // the full comparison only for incremental updates that keep unchanged files in place.
+            // Every catalogued file in the patch folder is verified by hash; for incremental updates
+            // that keep unchanged files in place, files missing from the patch folder are skipped.
             IEnumerator compareRoutine = this.FileCheckCondition(targetFolder, true, this.patchAppInfo.patchFilesInfo, !this.isDownloadPatchingFiles);
             yield return compareRoutine;
 
@@ -1563,11 +1562,10 @@ namespace Custom.Patcher
                     this.fileDownload.SetExpectedCount(1);
                     this.fileDownload.SetCurrentCount(1);
 
-                    // Here too the flag means the received byte count equals the expected count,
-                    // which was overridden with the catalogued file size, so a short or long body
-                    // fails the download.
-                    bool sizeMismatch = this.downloadFile.ContentLength == this.downloadFile.ContentReceived;
-                    if (!this.httpDownloader.IsDone || this.httpDownloader.HasError || !sizeMismatch)
+                    // The expected count was overridden with the catalogued file size, so a short
+                    // or long body fails the download.
+                    bool sizesMatch = this.downloadFile.ContentLength == this.downloadFile.ContentReceived;
+                    if (!this.httpDownloader.IsDone || this.httpDownloader.HasError || !sizesMatch)
                     {
                         failed = true;
                     }
@@ -1636,22 +1634,22 @@ namespace Custom.Patcher
                 else if (File.Exists(queuedFile.sourcePath))
                 {
                     this.totalFiles.progressText = string.Format(ResourceStrings.LookupString(-768009292), this.totalFiles.CurrentCount, this.totalFiles.ExpectedCount, Path.GetFileName(queuedFile.sourcePath));
-                    IEnumerator copyRoutine = this.FileCheckInBackground(queuedFile.sourceBaseFolder, true, queuedFile.fileInfo);
-                    yield return copyRoutine;
+                    IEnumerator checkRoutine = this.FileCheckInBackground(queuedFile.sourceBaseFolder, true, queuedFile.fileInfo);
+                    yield return checkRoutine;
 
                     this.fileDownload.SetExpectedCount(1);
                     this.fileDownload.SetCurrentCount(1);
-                    if (!object.Equals(copyRoutine.Current, true))
+                    if (!object.Equals(checkRoutine.Current, true))
                     {
                         failed = true;
                     }
                     else if (this.isDownloadPatchingFiles)
                     {
                         this.totalFiles.progressText = string.Format(ResourceStrings.LookupString(-768009242), this.totalFiles.CurrentCount, this.totalFiles.ExpectedCount, Path.GetFileName(queuedFile.sourcePath));
-                        IEnumerator downloadRoutine = this.CopyFileInBackground(queuedFile.sourcePath, queuedFile.targetPath);
-                        yield return downloadRoutine;
+                        IEnumerator copyRoutine = this.CopyFileInBackground(queuedFile.sourcePath, queuedFile.targetPath);
+                        yield return copyRoutine;
 
-                        if (!object.Equals(downloadRoutine.Current, true))
+                        if (!object.Equals(copyRoutine.Current, true))
                         {
                             failed = true;
                             UnityEngine.Debug.Log(string.Format(ResourceStrings.LookupString(-768009189), queuedFile.sourcePath));
@@ -1703,8 +1701,8 @@ namespace Custom.Patcher
                         // True when the received bytes equal the catalogued compressed size (full
                         // or delta, as overridden above); a mismatch or request error marks the
                         // entry for retry.
-                        bool sizeMismatch = this.downloadFile.ContentLength == this.downloadFile.ContentReceived;
-                        if (!this.httpDownloader.IsDone || this.httpDownloader.HasError || !sizeMismatch)
+                        bool sizesMatch = this.downloadFile.ContentLength == this.downloadFile.ContentReceived;
+                        if (!this.httpDownloader.IsDone || this.httpDownloader.HasError || !sizesMatch)
                         {
                             skipFile = true;
                         }
@@ -1712,7 +1710,7 @@ namespace Custom.Patcher
                         // Only a clean response with the wrong byte count re-queues the file, and
                         // only while needsRetry is still false, so each entry is downloaded again
                         // at most once this way; a request error is not retried here.
-                        if (!this.httpDownloader.HasError && !sizeMismatch)
+                        if (!this.httpDownloader.HasError && !sizesMatch)
                         {
                             if (!queuedFile.needsRetry)
                             {

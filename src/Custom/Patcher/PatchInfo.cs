@@ -109,8 +109,8 @@ namespace Custom.Patcher
 			/// <summary>
 			/// Throws if the list is null; true only when exactly one version is listed.
 			/// </summary>
-			public bool IsFirstLauncherPatch { get { return (launcherVersionList.Length == 1) ? true : false; } }
-			public bool IsFirstApplicationPatch { get { return (applicationVersionList.Length == 1) ? true : false; } }
+			public bool IsFirstLauncherPatch { get { return launcherVersionList.Length == 1; } }
+			public bool IsFirstApplicationPatch { get { return applicationVersionList.Length == 1; } }
 			public string FirstLauncherVersion { 
 				get { return launcherVersionList[0]; }
 				// Overwrites the oldest entry; needs a non-empty list.
@@ -168,7 +168,7 @@ namespace Custom.Patcher
 			private bool Contains(string versionNumber, string[] versions)
 			{
 				if(versions == null) { return false; }
-				return (System.Array.IndexOf(versions, versionNumber) < 0) ? false : true;
+				return System.Array.IndexOf(versions, versionNumber) >= 0;
 			}
 
 			private void AddVersionNumber(string versionNumber, ref string[] versions)

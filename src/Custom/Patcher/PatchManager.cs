@@ -23,7 +23,7 @@ namespace Custom.Patcher
 		private bool isCheckingForUpdates = false;
 		private string launcherVersionText = string.Empty;
 		private string gamePatchNotes = string.Empty;
-		private Dictionary<string, string> pathNoteCache = new Dictionary<string, string>();
+		private Dictionary<string, string> patchNoteCache = new Dictionary<string, string>();
 		private bool canGetPatchNotes = true;
 
 		public string LauncherVersionText { get { return launcherVersionText; } }
@@ -285,17 +285,17 @@ namespace Custom.Patcher
 		{
 			if(canGetPatchNotes == false || string.IsNullOrEmpty(version) == true) { gamePatchNotes = "A network connection was not detected."; return; }
 			
-			if(pathNoteCache.ContainsKey(version) == false)
+			if(patchNoteCache.ContainsKey(version) == false)
 			{
 				if(Custom.Coroutines.Coroutines.Contains<PatchManager>(ResourceStrings.LookupString(-768010968), this, Custom.Coroutines.Coroutines.UpdateType.UpdateLoopSlow) == false)
 				{
-					string downLoadedURLFolderList = patchInfo.VersionInfo.GetDownloadLinkVersionFolder(false, version) + "/" + "patchNotes.txt";
-					Custom.Coroutines.Coroutines.Start<PatchManager>(ResourceStrings.LookupString(-768010968), this, StartGetInfo(version, downLoadedURLFolderList), Custom.Coroutines.Coroutines.UpdateType.UpdateLoopSlow);
+					string patchNotesUrl = patchInfo.VersionInfo.GetDownloadLinkVersionFolder(false, version) + "/" + "patchNotes.txt";
+					Custom.Coroutines.Coroutines.Start<PatchManager>(ResourceStrings.LookupString(-768010968), this, StartGetInfo(version, patchNotesUrl), Custom.Coroutines.Coroutines.UpdateType.UpdateLoopSlow);
 				}
 			}
 			else
 			{
-				gamePatchNotes = pathNoteCache[version];
+				gamePatchNotes = patchNoteCache[version];
 			}
 		}
 
@@ -311,11 +311,11 @@ namespace Custom.Patcher
 			if(request.IsDone == true && request.HasError == false &&
 				request.TryReadString(ResourceStrings.LookupString(-768010098), out resultStr) == true && resultStr != null && resultStr.Length > 10)
 			{
-				if(pathNoteCache.ContainsKey(version) == false) {
-					pathNoteCache.Add(version, resultStr);
+				if(patchNoteCache.ContainsKey(version) == false) {
+					patchNoteCache.Add(version, resultStr);
 				}
 				else {
-					pathNoteCache[version] = resultStr;
+					patchNoteCache[version] = resultStr;
 				}
 
 				gamePatchNotes = resultStr;

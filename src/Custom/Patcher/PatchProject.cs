@@ -283,8 +283,7 @@ namespace Custom.Patcher
 			{
 				if (File.Exists(filePath))
 				{
-					var obj = JsonHelper.ReadFromJsonFile(filePath, false, typeof(PatchProject));
-					patchProject = obj as PatchProject;
+					patchProject = JsonHelper.ReadFromJsonFile(filePath, false, typeof(PatchProject)) as PatchProject;
 					if (patchProject != null)
 					{
 						if (patchProject.infoContainer != null && patchProject.infoContainer.Validate())

@@ -21,11 +21,11 @@ namespace Custom.Patcher
 				fpInput = PatchUtility.ConvertPath(patchProject.GetTestPatchesRootPath(false) + "/test.asset");
 				fpCompressed = fpInput + ".gz";
 				UnityEngine.Debug.Log("Compress GZip");
-				Stopwatch Loadingtime = new Stopwatch();
-				Loadingtime.Start();
+				Stopwatch loadingTime = new Stopwatch();
+				loadingTime.Start();
 				GZIPTools.CompressFile(fpInput , fpCompressed);
-				Loadingtime.Stop();
-				UnityEngine.Debug.Log("Loading Time:" + Loadingtime.Elapsed.TotalSeconds);
+				loadingTime.Stop();
+				UnityEngine.Debug.Log("Loading Time:" + loadingTime.Elapsed.TotalSeconds);
 			}
 			catch (Exception ex)
 			{
@@ -46,11 +46,11 @@ namespace Custom.Patcher
 				if (File.Exists(fpInput))
 					File.Delete(fpInput);
 				UnityEngine.Debug.Log("Decompress GZip");
-				Stopwatch Loadingtime = new Stopwatch();
-				Loadingtime.Start();
+				Stopwatch loadingTime = new Stopwatch();
+				loadingTime.Start();
 				GZIPTools.DecompressFile(fpCompressed, fpInput);
-				Loadingtime.Stop();
-				UnityEngine.Debug.Log("Loading Time:" + Loadingtime.Elapsed.TotalSeconds);
+				loadingTime.Stop();
+				UnityEngine.Debug.Log("Loading Time:" + loadingTime.Elapsed.TotalSeconds);
 			}
 			catch (Exception ex)
 			{

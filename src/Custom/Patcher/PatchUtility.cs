@@ -21,7 +21,7 @@ namespace Custom.Patcher
 		// Converts '\' to '/'.
 		public static string ConvertPath( string path )
 		{
-			return path.Replace('\\', '/'); ;
+			return path.Replace('\\', '/');
 		}
 
 		// Converts '\' to '/' for URLs.
@@ -304,9 +304,9 @@ namespace Custom.Patcher
 			
 			for (int i = 0; i < directories.Length; i++) 
 			{
-				string pathnExcept = ConvertPath( directories[i] ).Replace( rootPath, string.Empty );
+				string directoryPath = ConvertPath( directories[i] ).Replace( rootPath, string.Empty );
 				
-				if ( pathExceptionsHash.Contains(pathnExcept) )
+				if ( pathExceptionsHash.Contains(directoryPath) )
 				{
 					continue;
 				}
@@ -449,7 +449,7 @@ namespace Custom.Patcher
 			// Create the GZIP & Diff files now!.
 			// ------------------------------------
 
-			ProgressTracker pt = new ProgressTracker( (long)applicationPatchInfo.patchFilesInfo.Length );
+			ProgressTracker pt = new ProgressTracker( applicationPatchInfo.patchFilesInfo.Length );
 
 			try
 			{
@@ -632,7 +632,7 @@ namespace Custom.Patcher
 				// ------------------------
 
 				// When patch count is identical to it inital creation then success.
-				return created == applicationPatchInfo.patchFilesInfo.Length ? true : false;
+				return created == applicationPatchInfo.patchFilesInfo.Length;
 			}
 			catch( Exception e )
 			{
@@ -658,9 +658,9 @@ namespace Custom.Patcher
 			string outputPathRelease = patchProject.GetReleasePath();
 			// The application release folder sits inside the launcher release folder, under
 			// applicationFolderName.
-			string outputPathReleaseLauncher = ConvertPath( outputPathRelease + "/" + patchProject.applicationFolderName );
+			string outputPathReleaseApplication = ConvertPath( outputPathRelease + "/" + patchProject.applicationFolderName );
 			
-			PrepareReleasePackage( inputPathLauncher, inputPathVersionFileLauncher, inputPathApplication, inputPathVersionFileApplication, outputPathRelease, outputPathReleaseLauncher, selfPatchCleanerPath, patchProject.useFullRelease );
+			PrepareReleasePackage( inputPathLauncher, inputPathVersionFileLauncher, inputPathApplication, inputPathVersionFileApplication, outputPathRelease, outputPathReleaseApplication, selfPatchCleanerPath, patchProject.useFullRelease );
 		}
 		
 		
@@ -764,9 +764,9 @@ namespace Custom.Patcher
 					}
 				}
 			}
-			catch( Exception ewq )
+			catch( Exception e )
 			{
-				Debug.LogError( ewq );
+				Debug.LogError( e );
 			}
 		}
 		
