@@ -119,8 +119,7 @@ public class DownLoadTest : MonoBehaviour
         UnityEngine.Debug.Log("downLoadTimeTotal:"+ stopwatch.Elapsed.Minutes +":"+stopwatch.Elapsed.Seconds);
         UnityEngine.Debug.Log("HasError:"+m_RoutineHttpRequest.HasError);
 
-        long totalL =  m_RoutineFileDownLoad.ContentLength;
-        UnityEngine.Debug.Log(totalL);
+        UnityEngine.Debug.Log(m_RoutineFileDownLoad.ContentLength);
         UnityEngine.Debug.Log(m_RoutineFileDownLoad.ContentReceived);
 
         m_RoutineHttpRequest.LogInfo();

@@ -294,18 +294,18 @@ public sealed partial class EventManager : MonoBehaviour
     {
         // Order per frame: update callbacks, timers, coroutine clock, coroutines, then queued
         // cross-thread events.
-        _OnOnUpdateEvent();
+        _InvokeOnUpdateEvent();
         _OnUpdateTimedEvent();
         _coroutines.SetElapsedTime(Time.time);//先设置好每次update的时间,保证同步..
         _coroutines.UpdateLoop();
 
-        _ExcuteMainThreadEvents();
+        _ExecuteMainThreadEvents();
     }
 
     /// <summary>
     /// 执行脱离主线程的请求.
     /// </summary>
-    void _ExcuteMainThreadEvents()
+    void _ExecuteMainThreadEvents()
     {
         try
         {
@@ -335,7 +335,7 @@ public sealed partial class EventManager : MonoBehaviour
         _coroutines.PhysicsLoop();
     }
 
-    void _OnOnUpdateEvent()
+    void _InvokeOnUpdateEvent()
     {
         try
         {

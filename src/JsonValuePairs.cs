@@ -30,16 +30,16 @@ public class JsonValuePairs<TKey> : Dictionary<TKey, object>
     {
         // Returns false with default(T) on a missing key, a null stored value or a failed
         // conversion; conversion exceptions are caught, not rethrown.
-        bool res = false;
-        T res2 = default;
+        bool isSuccess = false;
+        T result = default;
         try
         {
             if (base.TryGetValue(key, out var o))
             {
                 if (o != null)
                 {
-                    res2 = (T)System.Convert.ChangeType(o, JsonHelper.GetTypeCode<T>(res2));
-                    res = true;
+                    result = (T)System.Convert.ChangeType(o, JsonHelper.GetTypeCode<T>(result));
+                    isSuccess = true;
                 }
             }
             else
@@ -54,8 +54,8 @@ public class JsonValuePairs<TKey> : Dictionary<TKey, object>
                 Debug.Log("read value at" + key + " meet erorr");
         }
 
-        value = res2;
-        return res;
+        value = result;
+        return isSuccess;
     }
 
     /// <summary>
@@ -63,19 +63,18 @@ public class JsonValuePairs<TKey> : Dictionary<TKey, object>
     /// </summary>
     public bool TryReadValueByRef<T>(TKey key, ref T value)
     {
-        bool res = false;
+        bool isSuccess = false;
         // Starts from the caller's value so it is left unchanged on any failure; it is overwritten
         // only after a successful conversion.
-        T res2 = value;
+        T result = value;
         try
         {
             if (base.TryGetValue(key, out var o))
             {
                 if (o != null)
                 {
-                    T result2 = (T)System.Convert.ChangeType(o, JsonHelper.GetTypeCode<T>(res2));
-                    res2 = result2;
-                    res = true;
+                    result = (T)System.Convert.ChangeType(o, JsonHelper.GetTypeCode<T>(result));
+                    isSuccess = true;
                 }
             }
             else
@@ -90,7 +89,7 @@ public class JsonValuePairs<TKey> : Dictionary<TKey, object>
                 Debug.Log("read value at" + key + " meet erorr");
         }
 
-        value = res2;
-        return res;
+        value = result;
+        return isSuccess;
     }
 }

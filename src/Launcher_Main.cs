@@ -238,7 +238,7 @@ public class Launcher_Main : MonoBehaviour
         }
         else if (GUI.Button(new Rect(_screenWidth - 170.0f, 282.0f, 150.0f, 52.0f), "Options"))
         {
-            DrawOptionsWindow();
+            OpenOptionsWindow();
         }
     }
 
@@ -248,18 +248,18 @@ public class Launcher_Main : MonoBehaviour
         // clicks in that window are ignored.
         if (!Coroutines.Contains("SMBtnClickRoutine", Coroutines.UpdateType.UpdateLoopSlow))
         {
-            Coroutines.Start("SMBtnClickRoutine", _SocialMediaClick(url), Coroutines.UpdateType.UpdateLoopSlow);
+            Coroutines.Start("SMBtnClickRoutine", SocialMediaClickRoutine(url), Coroutines.UpdateType.UpdateLoopSlow);
         }
     }
 
-    private IEnumerator _SocialMediaClick(string url)
+    private IEnumerator SocialMediaClickRoutine(string url)
     {
         Application.OpenURL(url);
         yield return new RoutineWait(1.0f);
         yield break;
     }
 
-    private void DrawOptionsWindow()
+    private void OpenOptionsWindow()
     {
         if (!WindowContainer.Contains("OptionsWindow"))
         {
@@ -279,7 +279,7 @@ public class Launcher_Main : MonoBehaviour
         GUI.Label(GetStatusLabelRect(), "Retrieving patch information...", guiSkin.GetStyle("InfoLabel"));
 
         // Shows a half-filled placeholder bar while info is being retrieved.
-        DrawDownloadProgressBar(DrawFileInfoFillerRect(new Rect(18.0f, _screenHeight - 62.0f, _screenWidth - 204.0f, 22.0f), 0.5f));
+        DrawDownloadProgressBar(GetProgressFillRect(new Rect(18.0f, _screenHeight - 62.0f, _screenWidth - 204.0f, 22.0f), 0.5f));
         // This full bar is drawn over the placeholder above, in the same rect.
         DrawOverallProgressBar(1.0f, 1.0f);
 
@@ -287,7 +287,7 @@ public class Launcher_Main : MonoBehaviour
         DrawActiveGlowBar(new Rect(18.0f, _screenHeight - 62.0f, 40.0f, 22.0f), 18.0f, _screenWidth - 204.0f);
 
         // Draw disabled button
-        DrawButton2("Start", true);
+        DrawButton("Start", true);
     }
 
     private void DrawPatching()
@@ -312,7 +312,7 @@ public class Launcher_Main : MonoBehaviour
             DrawActiveGlowBar(new Rect(18.0f, _screenHeight - 62.0f, 40.0f, 22.0f), 18.0f, _screenWidth - 204.0f);
 
             // Draw button
-            if (DrawButton2("Cancel", false))
+            if (DrawButton("Cancel", false))
             {
                 Patcher.Cancel();
             }
@@ -328,7 +328,7 @@ public class Launcher_Main : MonoBehaviour
             DrawActiveGlowBar(new Rect(18.0f, _screenHeight - 62.0f, 40.0f, 22.0f), 18.0f, _screenWidth - 204.0f);
 
             // Buttons
-            if (DrawButton2("Retry", false))
+            if (DrawButton("Retry", false))
             {
                 Patcher.StartCheckForUpdates();
             }
@@ -344,12 +344,12 @@ public class Launcher_Main : MonoBehaviour
             if (Patcher.PatchFailCount >= 3)
             {
                 // Retries button shouldn't show when the retries is 3 or more.
-                if (DrawButton2("Reinstall", false))
+                if (DrawButton("Reinstall", false))
                 {
                     Patcher.StartCheckForUpdates(true);
                 }
             }
-            else if (DrawButton2("Retry", false))
+            else if (DrawButton("Retry", false))
             {
                 Patcher.StartCheckForUpdates();
             }
@@ -365,7 +365,7 @@ public class Launcher_Main : MonoBehaviour
             DrawActiveGlowBar(new Rect(18.0f, _screenHeight - 62.0f, 40.0f, 22.0f), 18.0f, _screenWidth - 204.0f);
 
             // Buttons
-            if (DrawButton2("Retry", false))
+            if (DrawButton("Retry", false))
             {
                 Patcher.StartPatching();
             }
@@ -381,7 +381,7 @@ public class Launcher_Main : MonoBehaviour
             DrawActiveGlowBar(new Rect(18.0f, _screenHeight - 62.0f, 40.0f, 22.0f), 18.0f, _screenWidth - 204.0f);
 
             // Buttons
-            if (DrawButton2("Restart", false))
+            if (DrawButton("Restart", false))
             {
                 Patcher.RestartLauncher();
             }
@@ -395,7 +395,7 @@ public class Launcher_Main : MonoBehaviour
             DrawActiveGlowBar(new Rect(18.0f, _screenHeight - 62.0f, 40.0f, 22.0f), 18.0f, _screenWidth - 204.0f);
 
             // Button
-            if (DrawButton2("Retry", false))
+            if (DrawButton("Retry", false))
             {
                 // When FinalizeApplication still fails, a single "still in use" dialog is shown;
                 // it is removed once finalizing succeeds.
@@ -423,7 +423,7 @@ public class Launcher_Main : MonoBehaviour
             DrawOverallProgressBar(1.0f, 1.0f);
 
             // Button
-            if (DrawButton2("Start", false))
+            if (DrawButton("Start", false))
             {
                 Patcher.StartGame();
             }
@@ -438,7 +438,7 @@ public class Launcher_Main : MonoBehaviour
         DrawOverallProgressBar(1.0f, 1.0f);
 
         // Button
-        if (DrawButton2("Start", false))
+        if (DrawButton("Start", false))
         {
             Patcher.StartGame();
         }
@@ -449,7 +449,7 @@ public class Launcher_Main : MonoBehaviour
         GUI.Box(rect, string.Empty, guiSkin.GetStyle("DownloadProgress"));
     }
 
-    private Rect DrawFileInfoFillerRect(Rect rect, float progress)
+    private Rect GetProgressFillRect(Rect rect, float progress)
     {
         // Keeps at least 12 pixels of fill, so 0% still shows a stub and the bar never exceeds its
         // full width. On a 796-wide bar, 0.5 gives 398.
@@ -459,11 +459,11 @@ public class Launcher_Main : MonoBehaviour
 
     private void DrawOverallProgressBar(float progress, float overallProgress)
     {
-        DrawDownloadProgressBar(DrawFileInfoFillerRect(new Rect(18.0f, _screenHeight - 62.0f, _screenWidth - 204.0f, 22.0f), progress));
-        DrawDownloadProgressBar(DrawFileInfoFillerRect(new Rect(18.0f, _screenHeight - 32.0f, _screenWidth - 204.0f, 18.0f), overallProgress));
+        DrawDownloadProgressBar(GetProgressFillRect(new Rect(18.0f, _screenHeight - 62.0f, _screenWidth - 204.0f, 22.0f), progress));
+        DrawDownloadProgressBar(GetProgressFillRect(new Rect(18.0f, _screenHeight - 32.0f, _screenWidth - 204.0f, 18.0f), overallProgress));
     }
 
-    private void DrawActiveGlowBar(Rect rect, float initialX, float screenWidth)
+    private void DrawActiveGlowBar(Rect rect, float initialX, float trackWidth)
     {
         if (activeBar == null)
             return;
@@ -474,7 +474,7 @@ public class Launcher_Main : MonoBehaviour
         float halfMul = 1.0f / half;
 
         // offset runs from 0 up to the track width as _animOffset runs from 0 to 1.
-        float offset = screenWidth * _animOffset;
+        float offset = trackWidth * _animOffset;
         float rightTexCoord = 0.0f;
         float leftTexCoord = 0.0f;
 
@@ -482,9 +482,9 @@ public class Launcher_Main : MonoBehaviour
 
         // Near the right end the glow is shortened and its texture is cropped on the right so it
         // does not draw past the track.
-        if (offset + half > screenWidth)
+        if (offset + half > trackWidth)
         {
-            float overlap = (offset + half) - screenWidth;
+            float overlap = (offset + half) - trackWidth;
 
             rightTexCoord = halfMul * overlap;
             leftTexCoord = rightTexCoord;
@@ -508,13 +508,13 @@ public class Launcher_Main : MonoBehaviour
         GUI.DrawTextureWithTexCoords(rect, activeBar, texRect);
     }
 
-    private bool DrawButton2(string text, bool forCancel)
+    private bool DrawButton(string text, bool disabled)
     {
         bool isClick = false;
-        if (forCancel)
+        if (disabled)
         {
-            // The cancel style variant draws a button but always returns false, so the Start shown
-            // during retrieval does nothing.
+            // A disabled button is drawn in the cancel style and always returns false, so the Start
+            // shown during retrieval does nothing.
             GUI.Button(new Rect(_screenWidth - 170.0f, _screenHeight - 64.0f, 150.0f, 52.0f), text, guiSkin.GetStyle("CancelButton"));
         }
         else

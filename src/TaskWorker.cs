@@ -37,11 +37,11 @@ internal sealed class TaskWorker
         InitQueues();
     }
 
-    internal TaskWorker(bool flag, int interval)
+    internal TaskWorker(bool stayAwake, int interval)
     {
         wakeEvent = new AutoResetEvent(false);
         waitInterval = interval;
-        stayAwake = flag;
+        this.stayAwake = stayAwake;
         InitQueues();
     }
 

@@ -137,7 +137,7 @@ namespace UThreadPools
         {
             // True once Time.time reaches creation time plus the timeout. For example, created at
             // 10.0 with a 5 second timeout, this turns true from 15.0 onward.
-            return (m_CreationRealtime + timeOutSeconds) > UnityEngine.Time.time ? false : true;
+            return m_CreationRealtime + timeOutSeconds <= UnityEngine.Time.time;
         }
 
         /// <summary>

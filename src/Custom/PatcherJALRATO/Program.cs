@@ -68,7 +68,7 @@ namespace Custom.PatcherJALRATO
                 // null and the resulting exception is logged on each try.
                 bool launcherClosed = ClosedLauncher(exePath);
 
-                if (exePath != null && launcherClosed != false && StartFinalizePatch())
+                if (exePath != null && launcherClosed && StartFinalizePatch())
                 {
                     WriteLog("Succesfully finalized patch!");
                 }
@@ -127,8 +127,8 @@ namespace Custom.PatcherJALRATO
             bool started = false;
             try
             {
-                var obj = Process.Start(exePath);
-                if(null != obj)
+                var process = Process.Start(exePath);
+                if(null != process)
                     started = true;
             }
             catch (Exception ex)
@@ -343,7 +343,7 @@ namespace Custom.PatcherJALRATO
         /// </summary>
         public static bool MoveDirectoryContents(string inputPath, string outputPath, bool deleteContentsOutputPath)
         {
-            bool completed = false;
+            bool failed = false;
             try
             {
                 DirectoryInfo dirInfo = new DirectoryInfo(inputPath);
@@ -366,9 +366,7 @@ namespace Custom.PatcherJALRATO
                         var outPath = ConvertPath(outputPath + '/' + dir.Name);
                         if (!MoveDirectoryContents(dir.FullName, outPath, true))
                         {
-                            // The flag means failure despite its name; the method returns its
-                            // negation.
-                            completed = true;
+                            failed = true;
                             break;
                         }
                     }
@@ -376,11 +374,11 @@ namespace Custom.PatcherJALRATO
             }
             catch (Exception ex)
             {
-                completed = true;
+                failed = true;
                 WriteLog(ex.ToString());
             }
 
-            return !completed;
+            return !failed;
         }
 
         /// <summary>
