@@ -1432,14 +1432,14 @@ namespace Custom.Patcher
                     }
 
                     bool hasDownloadQueueProgress = pendingDownloads > 0 || Routines.Contains<PatchHandler>("DownloadProcess", this, Routines.UpdateType.UpdateLoopSlow);
-                    bool hasDifferetialQueueProgress = pendingWrites > 0 || Routines.Contains<PatchHandler>("DifferentialProcess", this, Routines.UpdateType.UpdateLoopSlow);
+                    bool hasDifferentialQueueProgress = pendingWrites > 0 || Routines.Contains<PatchHandler>("DifferentialProcess", this, Routines.UpdateType.UpdateLoopSlow);
 
                     if (!hasDownloadQueueProgress)
                     {
                         this.totalFiles.progressText = this.overallProgress.progressText;
                     }
 
-                    if (!hasDownloadQueueProgress && !hasDifferetialQueueProgress)
+                    if (!hasDownloadQueueProgress && !hasDifferentialQueueProgress)
                     {
                         shouldContinue = false;
                     }

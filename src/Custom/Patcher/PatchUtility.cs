@@ -113,7 +113,7 @@ namespace Custom.Patcher
 
 		// Create the info struct used by patch types.
 		// Either creates a launcher or application info struct.
-		public static PatchApplicationInfo CreateApplicationPatchInfo( bool isFirstPatch, bool isLauncher, string versionNumber, string executableNameLaucher, string dataFolderNameLauncher, string executableNameApplication, string dataFolderNameApplication, string rootFolderName, string applicationFolderName, string selfPatchCleanerPath, string directoryInputPath, bool updateFilesOnly, IPatchProcessFiles processFiles )
+		public static PatchApplicationInfo CreateApplicationPatchInfo( bool isFirstPatch, bool isLauncher, string versionNumber, string executableNameLauncher, string dataFolderNameLauncher, string executableNameApplication, string dataFolderNameApplication, string rootFolderName, string applicationFolderName, string selfPatchCleanerPath, string directoryInputPath, bool updateFilesOnly, IPatchProcessFiles processFiles )
 		{
 			// ---------------------------------------------------------------
 			// Check that input path exists.
@@ -132,7 +132,7 @@ namespace Custom.Patcher
 			applicationPatchInfo.versionNumber = versionNumber;
 			applicationPatchInfo.rootFolderName = rootFolderName;
 			applicationPatchInfo.applicationFolderName = applicationFolderName;
-			applicationPatchInfo.executableNameLauncher = executableNameLaucher;
+			applicationPatchInfo.executableNameLauncher = executableNameLauncher;
 			applicationPatchInfo.dataFolderNameLauncher = dataFolderNameLauncher;
 			applicationPatchInfo.executableNameApplication = executableNameApplication;
 			applicationPatchInfo.dataFolderNameApplication = dataFolderNameApplication;
@@ -563,11 +563,11 @@ namespace Custom.Patcher
 									pt.progressText = "GZIP Diff file: " + filePathName;
 									pt.IncreaseCount(0);
 
-									// Create a new path at a new file extension for 7zip version.
-									string outputPathFile7ZipDiff = ConvertPath( outputPathFileDiff + ".zip" );
+									// Create a new path at a new file extension for the gzip version.
+									string outputPathFileZipDiff = ConvertPath( outputPathFileDiff + ".zip" );
 									
 									// GZIP Diff files.
-                                    GZIPTools.CompressFile(outputPathFileDiff, outputPathFile7ZipDiff);
+                                    GZIPTools.CompressFile(outputPathFileDiff, outputPathFileZipDiff);
 									
 									//Delete uncompressed Diff file after use,
 									File.Delete( outputPathFileDiff );
@@ -575,13 +575,13 @@ namespace Custom.Patcher
 									// Obtain new GZIP diff file size for patch mapping reference.
 									long cachedFileSizeDiff = 0;
 
-									if ( CalculateFileSize( outputPathFile7ZipDiff, out cachedFileSizeDiff ) )
+									if ( CalculateFileSize( outputPathFileZipDiff, out cachedFileSizeDiff ) )
 									{
 										pFInfo.fileSizeCompDiff = cachedFileSizeDiff;
 									}
 									else
 									{
-										Debug.Log ( "Can not determine file information for new gzip diff file: " + outputPathFile7ZipDiff ); 
+										Debug.Log ( "Can not determine file information for new gzip diff file: " + outputPathFileZipDiff ); 
 										break;
 									}
 								}
